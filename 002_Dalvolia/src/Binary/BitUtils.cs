@@ -118,6 +118,14 @@ namespace Dalvolia.Binary
             return sb.ToString();
         }
 
+        /// <summary>
+        /// Format all of data as hex
+        /// </summary>
+        public static string FormatHex(List<byte> data)
+        {
+            return FormatHex(data, 0, data.Count);
+        }
+
 
         /// <summary>
         /// Convert string of hex digits to bytes

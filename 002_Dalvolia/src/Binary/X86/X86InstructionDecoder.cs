@@ -645,7 +645,7 @@ namespace Dalvolia.Binary.X86
 
                 // F: rFLAGS register
                 case 'F':
-                    if (context.ProcessorMode.OperationMode == X86ProcessorMode.Mode.LongMode)
+                    if (context.ProcessorMode.OperationMode == X86ProcessorMode.OperationModes.SixtyFourBit)
                         operand.BaseRegister = X86Register.RFLAGS;
                     else
                         operand.BaseRegister = X86Register.EFLAGS;
@@ -770,7 +770,7 @@ namespace Dalvolia.Binary.X86
             X86Register reg;
             // TryParse is case-sensitive here, so only text that matches an X86Register member
             // exactly, after the rewrite above, counts as a register.
-            bool parsed = Enum.TryParse<X86Register>(register, out reg);
+            bool parsed = X86Register.TryParse(register, out reg);
             if (parsed && operand != null)
             {
                 operand.BaseRegister = reg;
@@ -817,6 +817,7 @@ namespace Dalvolia.Binary.X86
                 if (mod != 3) // Mod==11 register table operand
                 {
                     operand.BaseRegister = baseRegisters32[rm];
+                    operand.OperandFormat = X86Operand.Format.Indirect;
 
                     // Mod 0 with RM 5 means a bare disp32 with no base register. For example,
                     // modrm 0x05 means [disp32].

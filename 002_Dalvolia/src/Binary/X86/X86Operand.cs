@@ -7,7 +7,7 @@ namespace Dalvolia.Binary.X86
     /// </summary>
     public class X86Operand
     {
-        public enum Format { Empty, Register, Indirect, Direct, IndirectOffset, Immediate, RIPRelative }
+        public enum Format { None, Empty, Register, Indirect, Direct, IndirectOffset, Immediate, RIPRelative }
 
         public Format OperandFormat
         {
