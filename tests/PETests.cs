@@ -51,7 +51,7 @@ namespace Tests
                 Assert.Contains(lines, l => l.StartsWith(target + ": "));
             Assert.DoesNotContain(lines, l => l.StartsWith("ERROR"));
             Assert.Equal(new[] { "6583 instructions decoded in 23502 bytes", "1229 decoded splits", "22 undecoded splits" },
-                lines.Where(l => l != "").Skip(lines.Count(l => l != "") - 3));
+                lines.Where(l => l != "").TakeLast(3));
         }
 
         static PEFormat Parse(List<byte> image, List<string> messages)
