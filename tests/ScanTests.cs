@@ -20,7 +20,7 @@ namespace Tests
         /// <summary>
         /// Scans the tree with the report written as ConsoleScanner writes it.
         /// </summary>
-        static Scanner Scan(string tree, string report, List<Scanner.ScanEventArgs> events)
+        static Scanner Scan(string tree, string report, List<Scanner.ScanEventArgs> events, List<long> peFilesAtFileDone = null)
         {
             Directory.SetCurrentDirectory(Obdarex.Folder);
             var scanner = new Scanner();
@@ -33,6 +33,7 @@ namespace Tests
                 {
                     suffixes.Add(Path.GetExtension(e.Stats.Filename).ToLower());
                     output.WriteStatToFile(e.Stats);
+                    peFilesAtFileDone?.Add(scanner.Totals.PEFiles);
                 }
                 if (e.Reason == Scanner.ScanEventArgs.Type.End)
                 {
@@ -98,12 +99,14 @@ namespace Tests
             File.WriteAllText(Path.Combine(tree, "notes.txt"), "hello!");
 
             var events = new List<Scanner.ScanEventArgs>();
-            var totals = Scan(tree, Path.Combine(NewFolder(), "report.xml"), events).Totals;
+            var peFilesAtFileDone = new List<long>();
+            var totals = Scan(tree, Path.Combine(NewFolder(), "report.xml"), events, peFilesAtFileDone).Totals;
 
             var failed = events.Single(e => e.Reason == Scanner.ScanEventArgs.Type.FileFailed);
             Assert.Equal("not PE", failed.Message);
             Assert.Equal(3, totals.FilesTouched);
             Assert.Equal(2, totals.PEFiles);
+            Assert.Equal(new long[] { 1, 2 }, peFilesAtFileDone);
             Assert.Equal(2 * 0x2000, totals.PEFileBytes);
             Assert.Equal(2 * 0x2000 + 6, totals.FileBytes);
 

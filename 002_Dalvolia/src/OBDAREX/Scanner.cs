@@ -319,8 +319,8 @@ namespace Dalvolia.OBDAREX
                     Disassemble(data, bitDepth, entryPoints, imageBase, stats);
                     // data.Count here is the length of the extracted code, not the file length, so
                     // FileBytes and PEFileBytes add that size for PE files.
-                    AddStats(stats, data.Count);
                     ++Totals.PEFiles;
+                    AddStats(stats, data.Count);
                 }
                 else
                 {
