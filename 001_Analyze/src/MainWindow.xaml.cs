@@ -192,11 +192,10 @@ namespace Analyze
                 Tuple existing = null;
                 foreach (Tuple t in grouped)
                 {
-                    // Groups on prefix, opcode, ModR/M, displacement and immediate lengths only.
-                    // Rows that differ only in SIB length are merged into the first group seen,
-                    // and that group's SIB value is the one written.
+                    // Groups on prefix, opcode, ModR/M, SIB, displacement and immediate lengths.
                     if (tuple.Immediate == t.Immediate &&
                         tuple.Modifier == t.Modifier &&
+                        tuple.SIB == t.SIB &&
                         tuple.Opcode == t.Opcode &&
                         tuple.Prefix == t.Prefix &&
                         tuple.Displacement == t.Displacement
@@ -222,6 +221,7 @@ namespace Analyze
                     stat.DisplacementLength = tuple.Displacement;
                     stat.ImmediateLength = tuple.Immediate;
                     stat.ModifierLength = tuple.Modifier;
+                    stat.SIBLength = tuple.SIB;
                     stat.OpcodeLength = tuple.Opcode;
                     stat.PrefixLength = tuple.Prefix;
 
