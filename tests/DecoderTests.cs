@@ -86,6 +86,25 @@ namespace Tests
         }
 
         [Fact]
+        public void RegisterNamesAndAddressSize()
+        {
+            // a constant such as a shift count of 1 is not register number 1
+            X86Register register;
+            Assert.False(X86Register.TryParse("1", out register));
+
+            var mode = new X86ProcessorMode { OperationMode = X86ProcessorMode.OperationModes.Protected, AddressingMode = X86ProcessorMode.BitMode.Bit16 };
+            Assert.Equal(X86Instruction.DataSize.Word, mode.AddressSize(false));
+        }
+
+        [Fact]
+        public void BuiltMessageTextKeepsItsBraces()
+        {
+            var messages = new List<string>();
+            Obdarex.Context("90", messages).OnError("Cannot parse Next {1}");
+            Assert.Equal(new[] { "ERROR: Cannot parse Next {1}" }, messages);
+        }
+
+        [Fact]
         public void UndecodableBytesGiveNull()
         {
             // LEA needs memory: mod 11 gives no instruction

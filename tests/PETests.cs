@@ -82,8 +82,23 @@ namespace Tests
 
             image = PEImage.Build(new byte[] { 0xC3 });
             image[0x99] = 0x02; // PE32+ magic 0x20B
-            Assert.Equal(PEFormat.BitDepths.Depth64, Parse(image, messages).BitDepth);
+            var pe64 = Parse(image, messages);
+            Assert.Equal(PEFormat.BitDepths.Depth64, pe64.BitDepth);
+            // its 8-byte ImageBase at 0xB0 reads 0x400000 << 32
+            Assert.Equal(0x400000UL << 32, pe64.OptionalHeader.ImageBase);
             Assert.Equal(PEFormat.BitDepths.Depth32, Parse(PEImage.Build(new byte[] { 0xC3 }), messages).BitDepth);
+        }
+
+        [Fact]
+        public void SectionIsPaddedToItsVirtualSize()
+        {
+            var image = PEImage.Build(new byte[] { 0xC3 });
+            image[0x181] = 0x12; // .text VirtualSize 0x1200, past its 0x200 raw bytes
+            image[0xD1] = 0x30;  // SizeOfImage 0x3000
+            List<byte> data;
+            List<uint> entryPoints;
+            Parse(image, new List<string>()).GetCodeAndEntryPoints(out data, out entryPoints);
+            Assert.Equal(0x3000, data.Count);
         }
 
         [Fact]

@@ -58,11 +58,9 @@ namespace Dalvolia.Binary
         /// <param name="data"></param>
         /// <param name="offset"></param>
         /// <returns></returns>
-        public static UInt32 Read8(List<byte> data, ref int offset)
+        public static UInt64 Read8(List<byte> data, ref int offset)
         {
-            // ReadN assembles all 8 bytes, but the cast keeps only the low 4 and discards the
-            // upper 32 bits. The offset still advances by 8.
-            return (UInt32)ReadN(data, ref offset, 8);
+            return ReadN(data, ref offset, 8);
         }
 
         /// <summary>

@@ -21,14 +21,12 @@ namespace Dalvolia.OBDAREX
             mode.OperationMode = X86ProcessorMode.OperationModes.Protected;
             var messager = new Messager();
             this.context = new X86DecodeContext(messager, mode, null);
+            messager.MessageEvent += (o, e) => messageQueue.Add(e.Message);
         }
 
         public void Test(int testCount, bool showOnlyErrors) {
             failCount = 0;
             messageQueue = new List<string>();
-            // Every call adds another handler to the same messager, so a second Test call on one
-            // instance queues each message twice.
-            context.Messager.MessageEvent += (o, e) => messageQueue.Add(e.Message);
             var testResults = new List<int>();
 
             int totalToDo = data.TestCount;
@@ -109,9 +107,9 @@ namespace Dalvolia.OBDAREX
                 Console.ForegroundColor = ConsoleColor.Yellow;
                 index = 1;
             }
-            // The text is used as a format string even when no items are passed, so braces in
-            // decoder output or exception text can make WriteLine throw.
-            Console.WriteLine(formatString, items);
+            // Text with no items is written as it is, so braces in decoder output or exception
+            // text are kept.
+            Console.WriteLine(items.Length == 0 ? formatString : string.Format(formatString, items));
             Console.ForegroundColor = color;
 
             return index;

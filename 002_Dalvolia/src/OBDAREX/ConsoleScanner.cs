@@ -177,6 +177,11 @@ namespace Dalvolia.OBDAREX
                 var fileStats = scanner.Totals;
                 var fileInfo = stats;
 
+                // Left panel shows the current file, right panel the running totals; the summary
+                // below is drawn over the right panel's padding.
+                DumpStats(1,1, fileInfo);
+                DumpStats(41,1, fileStats.FileTotals);
+
                 var x = 56;
 
                 WriteC(x,1,ConsoleColor.White, "Files  :");
@@ -193,10 +198,6 @@ namespace Dalvolia.OBDAREX
                 Write(x2, 3, fileStats.PEFiles.ToString());
                 Write(x2, 4, t.ToString());
                 
-                // Left panel shows the current file, right panel the running totals.
-                DumpStats(1,1, fileInfo);
-                DumpStats(41,1, fileStats.FileTotals);
-
                 xmlOutput.WriteStatToFile(stats);
 
                 filename = stats.Filename;

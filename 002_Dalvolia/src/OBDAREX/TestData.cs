@@ -33,7 +33,7 @@ namespace Dalvolia.OBDAREX
             { "0F8410000000", "JE 10h" }, // Jz 0F
             { "A078563412", "MOV AL,[12345678h]" }, // Ob
             { "A378563412", "MOV [12345678h],EAX" }, // Ov
-            { "9A785634123412", "CALLF [12341234h]" }, // Ap
+            { "9A785634123412", "CALLF [12345678h]" }, // Ap
             { "8CD8", "MOV EAX," }, // Sw
             { "8ED8", "MOV ,AX" }, // Sw
             { "D945F8", "FLD [0*+EBP+F8h]" }, // x87 memory

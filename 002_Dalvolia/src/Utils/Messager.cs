@@ -30,8 +30,9 @@ namespace Dalvolia.Utils
 
         public void OnMessage(string format, params object[] args)
         {
-            // The format string goes to string.Format, so literal braces in it must be doubled.
-            OnMessage(string.Format(format, args));
+            // A format with arguments goes to string.Format; a built text with none is kept as it
+            // is, braces included.
+            OnMessage(args.Length == 0 ? format : string.Format(format, args));
         }
 
 
@@ -39,15 +40,13 @@ namespace Dalvolia.Utils
         {
             // Counts are increased even when no one is subscribed.
             ++WarningCount;
-            // The prefix is joined onto the format before formatting, so braces in the prefix
-            // would also be treated as placeholders.
-            OnMessage(string.Format("WARNING: " + format, args));
+            OnMessage("WARNING: " + (args.Length == 0 ? format : string.Format(format, args)));
         }
 
         public void OnError(string format, params object[] args)
         {
             ++ErrorCount;
-            OnMessage(string.Format("ERROR: " + format, args));
+            OnMessage("ERROR: " + (args.Length == 0 ? format : string.Format(format, args)));
         }
 
         protected int ErrorCount { get; set; }
@@ -58,7 +57,7 @@ namespace Dalvolia.Utils
         public void OnInfo(string format, params object[] args)
         {
             ++InfoCount;
-            OnMessage(string.Format("INFO: " + format, args));
+            OnMessage("INFO: " + (args.Length == 0 ? format : string.Format(format, args)));
         }
     }
 }

@@ -310,8 +310,8 @@ namespace Dalvolia.Binary.FileFormat
                     return false;
                 }
                 ulong size = (ulong) unpackedImage.Count + (end - start);
-                if (virtualSize > end)
-                    size += virtualSize - end;
+                if (virtualSize > end - start)
+                    size += virtualSize - (end - start);
                 size = (size + alignment - 1) / alignment * alignment;
                 if (size > OptionalHeader.SizeOfImage) {
                     OnError("Sections exceed image size 0x{0:X8}", OptionalHeader.SizeOfImage);
@@ -322,7 +322,7 @@ namespace Dalvolia.Binary.FileFormat
                 for (; i < end; i++)
                     unpackedImage.Add(fileImage[(int) i]);
                 // pad out with zeros?
-                while (i++ < virtualSize)
+                while (i++ - start < virtualSize)
                     unpackedImage.Add(0);
                 // pad for alignment
                 while (unpackedImage.Count % OptionalHeader.SectionAlignment != 0)
@@ -555,8 +555,8 @@ namespace Dalvolia.Binary.FileFormat
                             header.MajorLinkerVersion = image[index++];
                             header.MinorLinkerVersion = image[index++];
                             header.SizeOfCode = BitUtils.Read4(image, ref index);
-                            header.SizeOfUninitializedData = BitUtils.Read4(image, ref index);
                             header.SizeofInitializedData = BitUtils.Read4(image, ref index);
+                            header.SizeOfUninitializedData = BitUtils.Read4(image, ref index);
                             header.AddressOfEntryPoint = BitUtils.Read4(image, ref index);
                             header.BaseOfCode = BitUtils.Read4(image, ref index);
                             if (BitDepth == BitDepths.Depth32) {

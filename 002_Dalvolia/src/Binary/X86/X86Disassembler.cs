@@ -133,12 +133,13 @@ namespace Dalvolia.Binary.X86
                         if (instruction == null)
                         {
                             var bytes = new StringBuilder();
-                            // The dump shows up to 16 bytes from the path start, not from the
-                            // failing instruction, and is clipped at the end of the data.
-                            for (int n = 0; n < 16 && (long) start + n < context.Data.Data.Count; n++)
-                                bytes.Append(string.Format("{0:X2} ", context.Data.Data[(int) start + n]));
+                            var at = context.Instruction.StartAddress;
+                            // The dump shows up to 16 bytes from the failing instruction, clipped
+                            // at the end of the data.
+                            for (int n = 0; n < 16 && (long) at + n < context.Data.Data.Count; n++)
+                                bytes.Append(string.Format("{0:X2} ", context.Data.Data[(int) at + n]));
 
-                            context.OnError("Illegal instruction at\n\t0x{0:X8}: {1}", start, bytes.ToString());
+                            context.OnError("Illegal instruction at\n\t0x{0:X8}: {1}", at, bytes.ToString());
                             // done with  this path of instructions
                             more = false;
                         }

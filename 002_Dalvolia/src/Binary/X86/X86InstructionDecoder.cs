@@ -640,8 +640,7 @@ namespace Dalvolia.Binary.X86
                 // E: r/m byte
                 case 'E':
                     context.OnWarning("operand field 'E' unfinished");
-                    ProcessModRM(context, operand);
-                    break;
+                    return ProcessModRM(context, operand);
 
                 // F: rFLAGS register
                 case 'F':
@@ -694,8 +693,7 @@ namespace Dalvolia.Binary.X86
 
                 // Q mm r/m
                 case 'Q':
-                    ProcessModRM(context, operand);
-                    break;
+                    return ProcessModRM(context, operand);
 
                 // V reg: modrm field is xmm reg
                 case 'V':
@@ -705,8 +703,7 @@ namespace Dalvolia.Binary.X86
 
                 // W: r/m is xmm reg
                 case 'W':
-                    ProcessModRM(context, operand);
-                    break;
+                    return ProcessModRM(context, operand);
 
                 default:
                     context.OnError("Unknown operand string {0}", operandDefinitionText);
@@ -920,8 +917,8 @@ namespace Dalvolia.Binary.X86
                     n = 4;
                     break;
                 case X86Instruction.DataSize.Segm16m32:
+                    // 32-bit offset first, then the 16-bit selector
                     start = (int)context.Data.DataIndex;
-                    operand.Value = (int)BitUtils.Read2(context.Data.Data, ref start);
                     operand.Value = BitUtils.Read4(context.Data.Data, ref start);
                     n = 6;
                     break;

@@ -69,8 +69,8 @@ namespace Dalvolia.Binary.X86
 
                 case OperationModes.Protected:
                 case OperationModes.Compatability:
-                    // Address size is chosen from OperandMode, not AddressingMode.
-                    if (hasAddressOverride ^ (OperandMode == BitMode.Bit32))
+                    // The override prefix flips the default AddressingMode.
+                    if (hasAddressOverride ^ (AddressingMode == BitMode.Bit32))
                         return X86Instruction.DataSize.Dword;
                     return X86Instruction.DataSize.Word;
 

@@ -218,15 +218,15 @@ namespace Dalvolia.Binary.X86
         };
 
         /// <summary>
-        /// Accepts names exactly as spelled in the enum and also numeric strings, since
-        /// Enum.TryParse parses digits; values outside the array fail.
+        /// Accepts names exactly as spelled in the enum; numeric strings, which Enum.TryParse
+        /// would take as values, and names outside the array fail.
         /// </summary>
         public static bool TryParse(string text, out X86Register register)
         {
             register = null;
             RegisterName name;
             // Case-sensitive match; "eax" fails while "EAX" succeeds.
-            if (Enum.TryParse(text, out name) && (int) name >= 0 && (int) name < Registers.Length) {
+            if (Enum.IsDefined(typeof(RegisterName), text) && Enum.TryParse(text, out name) && (int) name >= 0 && (int) name < Registers.Length) {
                 register = Registers[(int) name];
                 return true;
             }
