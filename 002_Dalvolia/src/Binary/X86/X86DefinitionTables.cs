@@ -217,21 +217,21 @@ namespace Dalvolia.Binary.X86
 
                 // Any value other than Y or N leaves Mod3 null, meaning no restriction on the mod
                 // bits.
-                string op = words[index++];
-                if (op == "Y")
+                string mod3 = words[index++];
+                if (mod3 == "Y")
                     o.Mod3 = true;
-                else if (op == "N")
+                else if (mod3 == "N")
                     o.Mod3 = false;
                 o.RM = readB("RM");
 
                 o.Dst = words[index++];
                 o.Src = words[index++];
                 o.Op3 = words[index++];
-                string op2 = words[index++];
+                string ring = words[index++];
                 // "f" is stored as Int32.MinValue. A failed parse leaves Ring at 0.
-                if (op2 == "f")
+                if (ring == "f")
                     o.Ring = Int32.MinValue;
-                else if (!Int32.TryParse(op2, out o.Ring))
+                else if (!Int32.TryParse(ring, out o.Ring))
                     Messager.OnError("Cannot parse ring 0-3 " + words[index - 1] + " for opcode " + o.Mnenomic);
                 o.REX = readB("REX");
 
@@ -359,8 +359,8 @@ namespace Dalvolia.Binary.X86
             // ModRM has 3 sections, reg, rm, and mod
             // o.Extension and o.RM and o.Mod3 set
 
-            int regmask = 7;    // only use this many bits of table
-            int rmmask = 7 << 3;    // only use this many bits of table
+            int rmmask = 7;    // only use this many bits of table
+            int regmask = 7 << 3;    // only use this many bits of table
             int modmask = 3 << 6;   // only this many bits of table
 
             // Example: Extension 2 alone fills 32 slots (0x10-17, 0x50-57, 0x90-97, 0xD0-D7).
@@ -373,14 +373,14 @@ namespace Dalvolia.Binary.X86
                 // bits 3-5 reused, careful on PEXTRW, PINSRW in range E Cx
 
                 // now check if we want to add these entries for this
-                if (opcode.Extension != null && ((i & rmmask)>>3) != opcode.Extension.Value)
+                if (opcode.Extension != null && ((i & regmask)>>3) != opcode.Extension.Value)
                     continue;
                 // Y keeps only mod 11 (0xC0-0xFF), N keeps the rest, and null keeps both.
                 if (opcode.Mod3 == true && (i & modmask) != modmask)
                     continue;
                 if (opcode.Mod3 == false && (i & modmask) == modmask)
                     continue;
-                if (opcode.RM != null && (i & regmask) != opcode.RM)
+                if (opcode.RM != null && (i & rmmask) != opcode.RM)
                     continue;
 
                 // now place for this code - lots of redirections coming!
