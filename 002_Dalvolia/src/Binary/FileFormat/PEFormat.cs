@@ -211,14 +211,14 @@ namespace Dalvolia.Binary.FileFormat
             }
 
             offset = 60;
-            UInt64 iextend = BitUtils.Read4(image, ref offset);
-            if (iextend > (ulong) image.Count - 4) {
+            UInt64 ntHeadersOffset = BitUtils.Read4(image, ref offset);
+            if (ntHeadersOffset > (ulong) image.Count - 4) {
                 OnError("NTStart not valid");
                 return false;
             }
-            OnInfo("IMAGE_NT_HEADERS start 0x{0:X8}", iextend);
+            OnInfo("IMAGE_NT_HEADERS start 0x{0:X8}", ntHeadersOffset);
 
-            offset = (int)iextend;
+            offset = (int)ntHeadersOffset;
             ushort nSections;
             if (!ReadHeaders(ref offset, out nSections)) {
                 return false;
@@ -243,14 +243,14 @@ namespace Dalvolia.Binary.FileFormat
             }
             
             offset = 60;
-            UInt64 iextend = BitUtils.Read4(image, ref offset);
-            if (iextend > (ulong) image.Count - 4) {
+            UInt64 ntHeadersOffset = BitUtils.Read4(image, ref offset);
+            if (ntHeadersOffset > (ulong) image.Count - 4) {
                 OnError("NTStart not valid");
                 return false;
             }
-            OnInfo("IMAGE_NT_HEADERS start 0x{0:X8}", iextend);
+            OnInfo("IMAGE_NT_HEADERS start 0x{0:X8}", ntHeadersOffset);
 
-            offset = (int) iextend;
+            offset = (int) ntHeadersOffset;
             ushort nSections;
             if (!ReadHeaders(ref offset, out nSections))
             {
