@@ -197,9 +197,9 @@ namespace Dalvolia.Binary.X86
                         else if (instruction.SourceOperand.OperandFormat == X86Operand.Format.IndirectOffset && instruction.SourceOperand.Scale == 4)
                         {
                             // jump table, e.g. jmp [edi*4+404D89h]
-                            var nextIndex = context.ImageBase;
+                            var imageBase = context.ImageBase;
                             var src = instruction.SourceOperand;
-                            var tableOffset = src.Value - (long) nextIndex;
+                            var tableOffset = src.Value - (long) imageBase;
                             DecodedSplits.Add(instruction);
                             var dataCount = context.Data.Data.Count;
                             // The table must have at least 4 bytes left in the data to be read at
@@ -213,7 +213,7 @@ namespace Dalvolia.Binary.X86
                                     // Entries are read until one falls outside the data or the
                                     // table runs off the end. The first out-of-range value is
                                     // still queued, but DecodeAll skips it by its bounds check.
-                                    nextval = BitUtils.Read4(context.Data.Data, ref dataIndex) - nextIndex;
+                                    nextval = BitUtils.Read4(context.Data.Data, ref dataIndex) - imageBase;
                                     unexploredStartLocations.Enqueue(nextval);
                                 } while (nextval < (ulong) dataCount && dataIndex >= 0 && dataIndex <= dataCount - 4);
                             }

@@ -955,7 +955,7 @@ namespace Dalvolia.Binary.X86
                     break;
                 case X86Instruction.DataSize.Segm16m32:
                     start = (int)context.Data.DataIndex;
-                    operand.Value = (int)BitUtils.Read2(context.Data.Data, ref start);
+                    operand.Value = BitUtils.Read2(context.Data.Data, ref start);
                     operand.Value = BitUtils.Read4(context.Data.Data, ref start);
                     n = 6;
                     break;
