@@ -62,16 +62,15 @@ namespace Dalvolia.OBDAREX
             /// </summary>
             public override bool Equals(object obj)
             {
-                var that = this;
                 var o = obj as InstructionStat;
                 if (o == null) return false;
                 return
-                   that.InstructionIndex == o.InstructionIndex &&
-                   that.DisplacementLength == o.DisplacementLength &&
-                   that.ImmediateLength == o.ImmediateLength &&
-                   that.Modifier == o.Modifier &&
-                   that.OpcodeLength == o.OpcodeLength &&
-                   that.Prefix == o.Prefix;
+                   InstructionIndex == o.InstructionIndex &&
+                   DisplacementLength == o.DisplacementLength &&
+                   ImmediateLength == o.ImmediateLength &&
+                   Modifier == o.Modifier &&
+                   OpcodeLength == o.OpcodeLength &&
+                   Prefix == o.Prefix;
             }
 
             /// <summary>
@@ -208,8 +207,8 @@ namespace Dalvolia.OBDAREX
                 return false;
             }
 
-            var messerger = new Messager();
-            var context   = new X86DecodeContext(messerger, processorMode, dataStream) { ImageBase = imageBase };
+            var messager = new Messager();
+            var context   = new X86DecodeContext(messager, processorMode, dataStream) { ImageBase = imageBase };
             var dis       = new X86Disassembler(context);
 
             // start disassembling
@@ -241,12 +240,12 @@ namespace Dalvolia.OBDAREX
                 }
 
                 var ins = dis.Instructions[i];
-                var incs = new InstructionStat(ins);
+                var instructionStat = new InstructionStat(ins);
                 // add if missing
-                if (!stats.InstructionStats.ContainsKey(incs))
-                    stats.InstructionStats.Add(incs, 0);
+                if (!stats.InstructionStats.ContainsKey(instructionStat))
+                    stats.InstructionStats.Add(instructionStat, 0);
                 // Counts come from the InstructionStat value, so equal forms share one entry.
-                stats.InstructionStats[incs]++;
+                stats.InstructionStats[instructionStat]++;
             }
             return true;
         }
