@@ -174,13 +174,12 @@ namespace Dalvolia.OBDAREX
                 // Collects each distinct lowercase extension for the final report.
                 suffixes.Add(Path.GetExtension(stats.Filename).ToLower());
 
-                var fileStats = scanner.Totals;
-                var fileInfo = stats;
+                var totals = scanner.Totals;
 
                 // Left panel shows the current file, right panel the running totals; the summary
                 // below is drawn over the right panel's padding.
-                DumpStats(1,1, fileInfo);
-                DumpStats(41,1, fileStats.FileTotals);
+                DumpStats(1,1, stats);
+                DumpStats(41,1, totals.FileTotals);
 
                 var x = 56;
 
@@ -192,10 +191,10 @@ namespace Dalvolia.OBDAREX
 
                 var x2 = x+8;
                 // Elapsed time of the whole scan so far, not of this file.
-                var t = DateTime.Now - fileStats.StartTime;
-                WriteC(x2,1,ConsoleColor.DarkGreen, fileStats.FilesTouched.ToString());
-                Write(x2, 2, fileStats.FileBytes.ToString());
-                Write(x2, 3, fileStats.PEFiles.ToString());
+                var t = DateTime.Now - totals.StartTime;
+                WriteC(x2,1,ConsoleColor.DarkGreen, totals.FilesTouched.ToString());
+                Write(x2, 2, totals.FileBytes.ToString());
+                Write(x2, 3, totals.PEFiles.ToString());
                 Write(x2, 4, t.ToString());
                 
                 xmlOutput.WriteStatToFile(stats);
