@@ -137,8 +137,8 @@ namespace Analyze
                 MessageBox.Show("Cannot find file " + filename + " in directory " + System.IO.Directory.GetCurrentDirectory());
                 return;
             }
-            Loader cc = new Loader();
-            cc.MessageEvent += (o, e) =>
+            Loader xmlLoader = new Loader();
+            xmlLoader.MessageEvent += (o, e) =>
             {
                 // MessageEvent is raised on the BackgroundWorker thread, so every collection and
                 // control update is marshalled to the UI thread through the dispatcher.
@@ -147,7 +147,7 @@ namespace Analyze
 
             loader.DoWork += (o, e) =>
             {
-                cc.Parse(filename);
+                xmlLoader.Parse(filename);
             };
 
             loader.RunWorkerCompleted += Finish;
@@ -290,9 +290,9 @@ namespace Analyze
             List<InstructionStat> converted = new List<InstructionStat>();
             foreach (string mn in mnemonics)
             {
-                IEnumerable<InstructionStat> statsWithID = stats.Where((s) => s.Mnemonic == mn);
+                IEnumerable<InstructionStat> statsWithMnemonic = stats.Where((s) => s.Mnemonic == mn);
                 InstructionStat total = new InstructionStat();
-                foreach (InstructionStat stat in statsWithID)
+                foreach (InstructionStat stat in statsWithMnemonic)
                 {
                     total.Mnemonic = stat.Mnemonic;
                     total.Count += stat.Count;
