@@ -109,7 +109,7 @@ namespace Dalvolia.OBDAREX
             }
             // Text with no items is written as it is, so braces in decoder output or exception
             // text are kept.
-            Console.WriteLine(items.Length == 0 ? formatString : string.Format(formatString, items));
+            Console.WriteLine(Messager.Format(formatString, items));
             Console.ForegroundColor = color;
 
             return index;

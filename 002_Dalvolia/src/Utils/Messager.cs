@@ -28,11 +28,18 @@ namespace Dalvolia.Utils
             }
         }
 
+        /// <summary>
+        /// A format with arguments goes to string.Format; a built text with none is kept as it is,
+        /// braces included.
+        /// </summary>
+        public static string Format(string format, params object[] args)
+        {
+            return args.Length == 0 ? format : string.Format(format, args);
+        }
+
         public void OnMessage(string format, params object[] args)
         {
-            // A format with arguments goes to string.Format; a built text with none is kept as it
-            // is, braces included.
-            OnMessage(args.Length == 0 ? format : string.Format(format, args));
+            OnMessage(Format(format, args));
         }
 
 
@@ -40,13 +47,13 @@ namespace Dalvolia.Utils
         {
             // Counts are increased even when no one is subscribed.
             ++WarningCount;
-            OnMessage("WARNING: " + (args.Length == 0 ? format : string.Format(format, args)));
+            OnMessage("WARNING: " + Format(format, args));
         }
 
         public void OnError(string format, params object[] args)
         {
             ++ErrorCount;
-            OnMessage("ERROR: " + (args.Length == 0 ? format : string.Format(format, args)));
+            OnMessage("ERROR: " + Format(format, args));
         }
 
         protected int ErrorCount { get; set; }
@@ -57,7 +64,7 @@ namespace Dalvolia.Utils
         public void OnInfo(string format, params object[] args)
         {
             ++InfoCount;
-            OnMessage("INFO: " + (args.Length == 0 ? format : string.Format(format, args)));
+            OnMessage("INFO: " + Format(format, args));
         }
     }
 }
